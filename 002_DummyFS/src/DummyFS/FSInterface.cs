@@ -96,15 +96,15 @@ namespace Bramero.Filesystem
         {
             if (Path == "")
                 return 5; //kein Löschen erlaubt Fehlercode 5
-            if (!IsInsideShare(FPath + Path))
+            if (!IsInsideShare(Local(FPath + Path)))
                 return 3; //Pfad wurde nicht gefunden Fehler-ID 3
-            if (!System.IO.Directory.Exists(FPath + Path))
+            if (!System.IO.Directory.Exists(Local(FPath + Path)))
                 return 3; //Pfad wurde nicht gefunden Fehler-ID 3
-            if ((new System.IO.DirectoryInfo(FPath + Path).Attributes & System.IO.FileAttributes.ReadOnly) == System.IO.FileAttributes.ReadOnly)
+            if ((new System.IO.DirectoryInfo(Local(FPath + Path)).Attributes & System.IO.FileAttributes.ReadOnly) == System.IO.FileAttributes.ReadOnly)
                     return 5; //kein Löschen erlaubt Fehlercode 5
             try
             {
-                System.IO.Directory.Delete(FPath + Path,false);
+                System.IO.Directory.Delete(Local(FPath + Path),false);
             }
             catch (System.UnauthorizedAccessException e)
             {
@@ -125,14 +125,14 @@ namespace Bramero.Filesystem
         {
             if (Path.IndexOf("\\") == -1) //Pfad muss einen Backslash enthalten
                 return 3; //Pfad wurde nicht gefunden Fehler-ID 3
-            if (!IsInsideShare(FPath + Path))
+            if (!IsInsideShare(Local(FPath + Path)))
                 return 3; //Pfad wurde nicht gefunden Fehler-ID 3
-            if (System.IO.Directory.Exists(FPath + Path) || System.IO.File.Exists(FPath + Path))
+            if (System.IO.Directory.Exists(Local(FPath + Path)) || System.IO.File.Exists(Local(FPath + Path)))
                 return 80; //Datei/Ordner existiert bereits, Fehler-ID 80
-            System.IO.Directory.CreateDirectory(FPath + Path);
+            System.IO.Directory.CreateDirectory(Local(FPath + Path));
             if (Attributes != System.IO.FileAttributes.Normal)
             {
-                System.IO.DirectoryInfo d = new System.IO.DirectoryInfo(FPath + Path);
+                System.IO.DirectoryInfo d = new System.IO.DirectoryInfo(Local(FPath + Path));
                 d.Attributes = Attributes;
             }
             return NoError; //no Errors
@@ -146,7 +146,7 @@ namespace Bramero.Filesystem
             data.FSName = "DummyFS";
             data.SectorUnit = 1;
             data.Sectors = 1000;
-            System.IO.DriveInfo d = new System.IO.DriveInfo(FPath.Substring(0, 2));
+            System.IO.DriveInfo d = new System.IO.DriveInfo(System.IO.Path.DirectorySeparatorChar == '\\' ? FPath.Substring(0, 2) : System.IO.Path.GetFullPath(Local(FPath)));
             data.FreeBytes = d.TotalFreeSpace;
             data.TotalBytes = d.TotalSize;
             return 0;
@@ -204,7 +204,7 @@ namespace Bramero.Filesystem
         public int Create(object UserContext, string Name, Interfaces.SearchFlag Flags, System.IO.FileMode Mode, System.IO.FileAccess Access, System.IO.FileShare Share, out FileContext FileObject)
         {
             FileObject = null;
-            string Pfad = FPath + Name;
+            string Pfad = Local(FPath + Name);
             if (!IsInsideShare(Pfad))
                 return 2;
             try
@@ -270,17 +270,17 @@ namespace Bramero.Filesystem
         public int Rename(object UserContext, string OldName, string NewName)
         {
             int Result = 0;
-            if (!IsInsideShare(FPath + OldName) || !IsInsideShare(FPath + NewName))
+            if (!IsInsideShare(Local(FPath + OldName)) || !IsInsideShare(Local(FPath + NewName)))
                 return 2;
-            if (System.IO.Directory.Exists(FPath + OldName))
+            if (System.IO.Directory.Exists(Local(FPath + OldName)))
             {       //Verzeichnis
-                if (System.IO.Directory.Exists(FPath + NewName))
+                if (System.IO.Directory.Exists(Local(FPath + NewName)))
                     return -1073741771; //objekt existiert bereits
-                if (System.IO.File.Exists(FPath + NewName))
+                if (System.IO.File.Exists(Local(FPath + NewName)))
                     return -1073741771; //objekt existiert bereits
                 try
                 {
-                    System.IO.Directory.Move(FPath + OldName, FPath + NewName);
+                    System.IO.Directory.Move(Local(FPath + OldName), Local(FPath + NewName));
                 }
                 catch (Exception e)
                 {
@@ -290,13 +290,13 @@ namespace Bramero.Filesystem
             }
             else
             {      //Datei
-                if (System.IO.File.Exists(FPath + OldName) == false)
+                if (System.IO.File.Exists(Local(FPath + OldName)) == false)
                     return 2;
-                if (System.IO.File.Exists(FPath + NewName))
+                if (System.IO.File.Exists(Local(FPath + NewName)))
                     return -1073741771; //objekt Existiert schon FehlerCode -1073741771 oder 0xc0000035
                 try
                 {
-                    System.IO.File.Move(FPath + OldName, FPath + NewName);
+                    System.IO.File.Move(Local(FPath + OldName), Local(FPath + NewName));
                 }
                 catch (Exception e)
                 {
@@ -312,7 +312,7 @@ namespace Bramero.Filesystem
         public int Delete(object UserContext, string FileName)
         {
             int Result = NoError;
-            string Path = FPath + FileName;
+            string Path = Local(FPath + FileName);
             if (!IsInsideShare(Path))
                 return 2;
             System.Diagnostics.Debug.WriteLine("Info->Datei '" + FileName + "' wird als '" + Path + "' von der Platte gelöscht.");
@@ -627,7 +627,7 @@ namespace Bramero.Filesystem
         #region public int GetAttributes(object UserContext, string PathName, out Interfaces.DirData data, Interfaces.SearchFlag SF)
         public int GetAttributes(object UserContext, string PathName, out Interfaces.DirData data, Interfaces.SearchFlag SF)
         {
-            string Path = FPath + PathName;
+            string Path = Local(FPath + PathName);
             data = new Interfaces.DirData();
             if (!IsInsideShare(Path))
                 return SF == Interfaces.SearchFlag.Directory ? 3 : 2;
@@ -694,14 +694,21 @@ namespace Bramero.Filesystem
 
         #endregion
 
+        // Die Pfade sind Windows-Pfade (c:\test\a.txt); wo der Trenner '/' ist, wird daraus hier
+        // die lokale Form (c:/test/a.txt, also der Ordner "c:" im Arbeitsverzeichnis des Programms).
+        private static string Local(string WinPath)
+        {
+            return System.IO.Path.DirectorySeparatorChar == '\\' ? WinPath : WinPath.Replace('\\', '/');
+        }
+
         private bool IsInsideShare(string FullPath)
         {
             try
             {
-                string Root = System.IO.Path.GetFullPath(FPath).TrimEnd('\\', '/');
+                string Root = System.IO.Path.GetFullPath(Local(FPath)).TrimEnd('\\', '/');
                 string Target = System.IO.Path.GetFullPath(FullPath).TrimEnd('\\', '/');
                 return Target.Equals(Root, StringComparison.OrdinalIgnoreCase)
-                    || Target.StartsWith(Root + "\\", StringComparison.OrdinalIgnoreCase);
+                    || Target.StartsWith(Root + System.IO.Path.DirectorySeparatorChar, StringComparison.OrdinalIgnoreCase);
             }
             catch (Exception)
             {
