@@ -365,7 +365,8 @@ namespace Bramero.Portal.SMB
 						if(NB.BADSESSION(Ret))
 						{
 							Debug.WriteLine("Info->Verbindung auf LSN "+lsn+" wurde geschloseen, warte auf neue Verbindung ...");
-
+							Connection.Close(lsn);
+							NB.Hangup(lsn);
 							return;
 						}
 						//was everything all right?

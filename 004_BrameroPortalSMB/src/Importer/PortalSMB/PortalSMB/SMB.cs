@@ -8,13 +8,8 @@ using System.Diagnostics;
 using System.Runtime.InteropServices;
 using System.Security.Principal;
 using System.Threading;
-using Bramero.Portal.MicroKernel;
-using Bramero.Buffer;
-using Bramero.DBManager;
-using Bramero.Forms;
-using Bramero.Portal.Interface.Admin;
+using MicroKernel;
 using System.Windows.Forms;
-using Bramero.Library;
 
 namespace Bramero.Portal.SMB
 {
@@ -258,9 +253,9 @@ namespace Bramero.Portal.SMB
 
 			smb.Flags2 = SMBMessage.FLAG2.CAN_LONG_NAMES;
 			if (Client_Unicode)
-				smb.Flags2 |= SMBMessage.FLAG2.UNICODE_STRINGS;
+				smb.Flags2 |= SMBMessage.FLAG2.STRING_AS_UNICODE;
 
-			smb.Flags2 |= SMBMessage.FLAG2.NT_STATUS_CODES;
+			smb.Flags2 |= SMBMessage.FLAG2.NT_ERROR_CODES;
 
 			// The process id is used as process identifier.
 			int pid = Process.GetCurrentProcess().Id;
