@@ -235,13 +235,12 @@ namespace Bramero.Portal.SMB
 						Trace.WriteLine("Warnung->" + Command + " gescheitert: " + e.Message);
 						Error = e is SMBException ? (int)((SMBException)e).Error : 87;
 					}
-					if (Error != 0 && Error != STATUS_NO_MORE_FILES)
+					if (Error != 0)
 					{
 						Out.WordCount = 0;
 						Out.ByteCount = 0;
-					}
-					if (Error != 0)
 						SetError(In, Out, Error);
+					}
 					if (Error != 0 || !IsAndX(Command) || Out.WordCount < 2)
 						break;
 					byte Next = In.getByteParameterAt(1);
