@@ -1259,7 +1259,7 @@ namespace Bramero.Portal.SMB
 
 			smb.WordCount = 24; // Specify parameters
 
-			Int32 Length = smb.setZTAsciiStringAt(38, FileName, Client_Unicode);
+			Int32 Length = smb.setZTAsciiStringAt(smb.ContentOffset, FileName, Client_Unicode);
 			// caclulate parameter count
 			smb.setShortParameterAt(6, Length); // include foldername zero string ascii/unicode
 			smb.setLongParameterAt(8, 0); // filesize low
