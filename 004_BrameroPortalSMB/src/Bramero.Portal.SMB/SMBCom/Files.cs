@@ -706,14 +706,7 @@ namespace Bramero.Portal.SMB
 				case 2: // SMB_INFO_QUERY_EA_SIZE
 					if (ResumeKeys)
 						W.Write(Index);
-					DosTime(W, D.CreationTime);
-					DosTime(W, D.LastAccessTime);
-					DosTime(W, D.LastWriteTime);
-					W.Write((uint)Math.Min(Size, uint.MaxValue));
-					W.Write((uint)Math.Min(Size, uint.MaxValue));
-					W.Write((ushort)Attributes(D));
-					if (Level == 2)
-						W.Write(0);
+					FileInformation(W, D, D.Name, Level, Uni);
 					W.Write((byte)Name.Length);
 					W.Write(Name);
 					W.Write((byte)0);
