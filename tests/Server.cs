@@ -17,7 +17,7 @@ namespace Tests
 
         public Server() : this("", null) { }
 
-        internal Server(string domainController, string account)
+        internal Server(string domainController, string account, string netFlags = "Announce")
         {
             Address = "127.0.0." + next++;
             string output = Path.GetFullPath(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "../../../../S3Drive/bin",
@@ -26,6 +26,7 @@ namespace Tests
             string config = Path.Combine(Folder, "S3Drive.exe.config");
             string text = File.ReadAllText(config).Replace("\"127.0.0.1\"", "\"" + Address + "\"");
             text = Regex.Replace(text, "key=\"DomainController\" value=\"[^\"]*\"", "key=\"DomainController\" value=\"" + domainController + "\"");
+            text = text.Replace("key=\"NetFlags\" value=\"Announce\"", "key=\"NetFlags\" value=\"" + netFlags + "\"");
             if (account != null)
                 text = Regex.Replace(text, "key=\"Logon.user\" value=\"[^\"]*\"", account);
             File.WriteAllText(config, text);

@@ -18,7 +18,7 @@ namespace Bramero.Portal.SMB
 
 		public static int SetZTAsciiStringAt(byte[] Buffer, int Pos, string S)
 		{
-			Encoding.ASCII.GetBytes(S, 0, S.Length, Buffer, Pos);
+			Encoding.GetEncoding(850).GetBytes(S, 0, S.Length, Buffer, Pos);
 			Buffer[Pos + S.Length] = 0;
 			return S.Length + 1;
 		}
@@ -40,7 +40,7 @@ namespace Bramero.Portal.SMB
 		static string Text(byte[] Data, int Pos, int Length, bool Unicode)
 		{
 			Length = Math.Max(0, Math.Min(Length, Data.Length - Pos));
-			return (Unicode ? Encoding.Unicode : Encoding.ASCII).GetString(Data, Pos, Length).TrimEnd('\0');
+			return (Unicode ? Encoding.Unicode : Encoding.GetEncoding(850)).GetString(Data, Pos, Length).TrimEnd('\0');
 		}
 
 		//! SMB_INFO_QUERY_EA_SIZE (level 2)

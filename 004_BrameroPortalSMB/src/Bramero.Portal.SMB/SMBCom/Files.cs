@@ -138,7 +138,7 @@ namespace Bramero.Portal.SMB
 
 		static void Bytes(BinaryWriter W, string S, bool Unicode)
 		{
-			W.Write((Unicode ? Encoding.Unicode : Encoding.ASCII).GetBytes(S));
+			W.Write((Unicode ? Encoding.Unicode : Encoding.GetEncoding(850)).GetBytes(S));
 		}
 
 		//! DOS wildcards (* ? and < > ") as a regular expression
@@ -697,7 +697,7 @@ namespace Bramero.Portal.SMB
 
 		static int FindEntry(BinaryWriter W, DirData D, int Level, bool Uni, bool ResumeKeys, int Index)
 		{
-			byte[] Name = (Uni ? Encoding.Unicode : Encoding.ASCII).GetBytes(D.Name);
+			byte[] Name = (Uni ? Encoding.Unicode : Encoding.GetEncoding(850)).GetBytes(D.Name);
 			bool Dir = (D.Attrib & FileAttributes.Directory) != 0;
 			long Size = Dir ? 0 : D.Size;
 			switch (Level)

@@ -368,7 +368,7 @@ namespace Bramero.Portal.SMB
 			int Data = Out.ContentOffset;
 			Out.setBytesAt(Data, Challenge, 0, Challenge.Length);
 			// the domain name follows the challenge unaligned
-			byte[] Domain = (Unicode(In) ? Encoding.Unicode : Encoding.ASCII).GetBytes(SMB.LanManGroup + "\0");
+			byte[] Domain = (Unicode(In) ? Encoding.Unicode : Encoding.GetEncoding(850)).GetBytes(SMB.LanManGroup + "\0");
 			Out.setBytesAt(Data + Challenge.Length, Domain, 0, Domain.Length);
 			Out.ByteCount = (ushort)(Challenge.Length + Domain.Length);
 			return 0;
