@@ -82,6 +82,7 @@ namespace Bramero.Portal.SMB
 			hThreads = new  Thread(ReceiverThread);
 			hThreads.Name="ReceiverThread";
 			running = true;
+			StopThreadEvent.Reset();
 			hThreads.Start();
 		}
 
@@ -262,6 +263,7 @@ namespace Bramero.Portal.SMB
 					if (!NB.SUCCESS(Ret))
 					{
 						System.Diagnostics.Trace.WriteLine("Warning->Fehler beim Lesen der NBT-Verbindung: " + Ret);
+						StopThreadEvent.WaitOne(1000);
 					}
 					else
 					{
@@ -524,7 +526,7 @@ namespace Bramero.Portal.SMB
 
 		static string GetLanManGroup(IntPtr Buffer)
 		{
-			return Marshal.PtrToStringUni(Marshal.ReadIntPtr(Buffer, 8));
+			return Marshal.PtrToStringUni(Marshal.ReadIntPtr(Buffer, 2 * IntPtr.Size));
 		}
 
 		internal class NetWorkPacket

@@ -163,9 +163,9 @@ namespace Bramero.Portal.SMB
 					{
 						if(end==0x002A)
 						{
-							end=0x002E;
-							WC=false;
+							ALTRes[ALTRes.Length-1]='.';
 						}
+						WC=false;
 					}
 					
 				}
@@ -203,7 +203,7 @@ namespace Bramero.Portal.SMB
 				fBuffer[pos++]= (byte) ((int) (s[i]) & 0xFF);
 				fBuffer[pos++]= (byte) ((int) (s[i]) >> 8);
 			}
-			fBuffer[pos]=0;
+			fBuffer[pos++]=0;
 			fBuffer[pos++]=0;
 
 			return (s.Length*2+2+members);

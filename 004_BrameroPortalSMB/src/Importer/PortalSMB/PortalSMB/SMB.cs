@@ -612,8 +612,8 @@ namespace Bramero.Portal.SMB
 				(
 				OFFSET, 
 				Buffer,
-				Buffer.getByteParameterAt(3),
-				Buffer.Size - Buffer.getByteParameterAt(3)
+				Buffer.getShortParameterAt(3),
+				Buffer.Size - Buffer.getShortParameterAt(3)
 				);
 		}
 
@@ -1275,6 +1275,7 @@ namespace Bramero.Portal.SMB
 				Trace.WriteLine("Warning->SMB Response has error code: " + Response.NTErrorCode);
 				return Response.NTErrorCode;
 			}
+			FID = Response.getShortParameterAt(6);
 			return 0;
 		}
 		#endregion		
@@ -1435,8 +1436,8 @@ namespace Bramero.Portal.SMB
 			else
 			{
 				if (Server_SecurityMode_Encrypt == false)
-					return Packet.setBytesAt(Offset, Password.ToCharArray(), 0, Password.Length);
-					// Insert un-encrypted password. Nothing to do here.
+					throw new SMBException("Server asks for a clear text password, it is not sent.", SMBMessage.ERROR.DOS_ACCESS_DENIED);
+					// A password is never sent un-encrypted.
 
 				pBuf = Security.LMResponse(Security.MakeHash(Password, Type), Server_Challenge);
 			}
