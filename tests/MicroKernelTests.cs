@@ -43,15 +43,17 @@ namespace Tests
             Assert.Throws<ApplicationException>(() => ObjectFactory.CreateInstanceFromId("nosuch"));
         }
 
+        // S3Drive.exe.config beside the program, whatever the working folder
         [Fact]
         public void SaveSectionRewritesTheProgramsConfig()
         {
             string old = Environment.CurrentDirectory, dir = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString());
+            string config = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "S3Drive.exe.config");
             Directory.CreateDirectory(dir);
             Environment.CurrentDirectory = dir;
             try
             {
-                File.WriteAllText("S3Drive.exe.config", @"<?xml version=""1.0"" encoding=""utf-8""?>
+                File.WriteAllText(config, @"<?xml version=""1.0"" encoding=""utf-8""?>
 <configuration>
   <configSections><section name=""microkernel"" type=""MicroKernel.CustomSection, MicroKernel"" /></configSections>
   <microkernel><references>
@@ -62,7 +64,7 @@ namespace Tests
                 AccessSection.SaveSection(new[] { "a", "", null });
                 AccessSection.SaveSection(new[] { "b" });
 
-                var refs = XDocument.Load("S3Drive.exe.config").Descendants("local").ToList();
+                var refs = XDocument.Load(config).Descendants("local").ToList();
                 Assert.Equal(new[] { "IPC$", "Logon", "SMBServer", "b", "test" }, refs.Select(r => (string)r.Attribute("description")).OrderBy(d => d, StringComparer.Ordinal));
                 var b = refs.Single(r => (string)r.Attribute("description") == "b");
                 Assert.Equal("Bramero.Filesystem.S3Filesystem", (string)b.Attribute("implementationType"));
@@ -72,6 +74,7 @@ namespace Tests
             {
                 Environment.CurrentDirectory = old;
                 Directory.Delete(dir, true);
+                File.Delete(config);
             }
         }
     }

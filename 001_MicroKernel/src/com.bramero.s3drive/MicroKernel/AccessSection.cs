@@ -24,7 +24,7 @@ namespace MicroKernel
 		public static void SaveSection( string[] Shares )
 		{ 
 			ExeConfigurationFileMap myMap=new ExeConfigurationFileMap();
-			myMap.ExeConfigFilename = "S3Drive.exe.config";
+			myMap.ExeConfigFilename = System.IO.Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "S3Drive.exe.config");
 			
 			System.Configuration.Configuration config = ConfigurationManager.OpenMappedExeConfiguration(myMap, ConfigurationUserLevel.None);
 			CustomSection section; 
