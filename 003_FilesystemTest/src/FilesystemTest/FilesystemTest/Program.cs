@@ -98,7 +98,7 @@ namespace FilesystemTest {
             long status = 1800000;
             System.BitConverter.GetBytes(status).CopyTo(input2, 0);
             Result = SendDeviceIOCommand(FileHandle,
-                DeviceIO.EIOControlCode.FsctlCreateOrGetObjectId | DeviceIO.EIOControlCode.FsctlSisCopyFile,
+                DeviceIO.EIOControlCode.FsctlSisCopyFile,
                 ref input2,
                 out output2,
                 400);
@@ -118,7 +118,7 @@ namespace FilesystemTest {
             out byte[] Output,
             int MaxOutputLength) {
             int BytesReturned = 0;
-            Output = null;
+            Output = new byte[0];
                          
             byte[] input = Input;
             if (Input.Length == 0)
@@ -160,13 +160,16 @@ namespace FilesystemTest {
                     fs1.WriteByte((byte)'A');
                     fs1.Flush();
 
-                    int value = fs1.ReadByte();
+                    int value = fs2.ReadByte();
                 }
                 catch (IOException Ex) {
                     string Message = Ex.Message;
                 }
                 if (fs1 != null)
                     fs1.Close();
+                if (fs2 != null)
+                    fs2.Close();
+                return true;
             }
         }
 
@@ -184,6 +187,8 @@ namespace FilesystemTest {
             while (true) {
                 WaitForChangedResult result = watcher.WaitForChanged(
                     WatcherChangeTypes.All, 30000);
+                if (result.TimedOut)
+                    return true;
                 if (result.ChangeType != 0) {
                     Console.WriteLine("Aktion: " + result.ChangeType);
                     Console.WriteLine("Datei:  " + result.Name);
