@@ -13,7 +13,7 @@ namespace Tests
         int Example(string password, out string output)
         {
             string exe = Path.GetFullPath(Path.Combine(AppDomain.CurrentDomain.BaseDirectory,
-                "../../../../004_BrameroPortalSMB/src/Importer/PortalSMB/SMBSendExample/bin",
+                "../../../../SMBSendExample/bin",
                 new DirectoryInfo(AppDomain.CurrentDomain.BaseDirectory).Parent.Name, "net48/SMBSendExample.exe"));
             var info = new ProcessStartInfo("mono", "\"" + exe + "\" " + server.Address + " test user " + password + " info.txt made.txt")
             { UseShellExecute = false, RedirectStandardOutput = true };
