@@ -128,11 +128,11 @@ namespace Bramero.Portal.SMB
 		}
 		private int getUnicodeStringAt(out String Result, int pos, int bytes,bool WildcardReplacement)
 		{
-			int members=0;
+			int padding=0;
 			if ((pos & 0x1) == 0x01)
 			{
 				pos++;
-				members=1;
+				padding=1;
 			}
 
 			int length = bytes >> 1;
@@ -142,39 +142,39 @@ namespace Bramero.Portal.SMB
 				length = (fBuffer.Length - pos) >> 1;
 			if (length < 0)
 				length = 0;
-			int end = 0;
-			bool WC=false;
+			int ch = 0;
+			bool afterQuote=false;
 			
-			System.Text.StringBuilder ALTRes = new System.Text.StringBuilder(length);
+			System.Text.StringBuilder chars = new System.Text.StringBuilder(length);
 			for (int i=0; i<length;i++)
 			{
-				end = (this.getByteAt(pos+i*2)) | (this.getByteAt(pos+i*2+1) <<8);
-				if (end == 0) 
+				ch = (this.getByteAt(pos+i*2)) | (this.getByteAt(pos+i*2+1) <<8);
+				if (ch == 0) 
 				{
 					break;
 				}
-				if((WildcardReplacement) && (end == 0x22))
+				if((WildcardReplacement) && (ch == 0x22))
 				{
-					WC=true;
+					afterQuote=true;
 				}
 				else
 				{
-					if(WC==true)
+					if(afterQuote==true)
 					{
-						if(end==0x002A)
+						if(ch==0x002A)
 						{
-							ALTRes[ALTRes.Length-1]='.';
+							chars[chars.Length-1]='.';
 						}
-						WC=false;
+						afterQuote=false;
 					}
 					
 				}
-				ALTRes.Append((char) end);
+				chars.Append((char) ch);
 			}
 			
-			Result= ALTRes.ToString();
-			if (end == 0) return (Result.Length * 2 + 2 + members);
-			else return (Result.Length * 2 + members);
+			Result= chars.ToString();
+			if (ch == 0) return (Result.Length * 2 + 2 + padding);
+			else return (Result.Length * 2 + padding);
 		}
 		public int setZTAsciiStringAt(int pos, String s)
 		{
@@ -191,28 +191,28 @@ namespace Bramero.Portal.SMB
 		{
 			if(!Unicode)
 				return (this.setZTAsciiStringAt(pos,s));
-			int members=0;
+			int padding=0;
 			if ((pos & 0x1) == 0x01)
 			{
 				pos++;
-				members=1;
+				padding=1;
 			}
 
 			for (int i=0;i<s.Length;i++)
 			{
-				fBuffer[pos++]= (byte) ((int) (s[i]) & 0xFF);
-				fBuffer[pos++]= (byte) ((int) (s[i]) >> 8);
+				fBuffer[pos++]= (byte) (s[i] & 0xFF);
+				fBuffer[pos++]= (byte) (s[i] >> 8);
 			}
 			fBuffer[pos++]=0;
 			fBuffer[pos++]=0;
 
-			return (s.Length*2+2+members);
+			return (s.Length*2+2+padding);
 		}
 		public int setAsciiStringAt(int pos, String s)
 		{
 			int i;
 			for (i=0; i<s.Length;i++)
-				fBuffer[pos+i]= (byte) ((int) (s[i])&(MASK));
+				fBuffer[pos+i]= (byte) (s[i] & MASK);
 			return s.Length;
 		}
 		public int setByteAt(int off, byte val)
@@ -233,7 +233,7 @@ namespace Bramero.Portal.SMB
 		public int setBytesAt(int pos, char[] bytes, int off, int len)
 		{
 			for (int i=0;i<len;i++)
-				fBuffer[pos+i]=(byte) ((int) (bytes[off+i]) & (MASK));
+				fBuffer[pos+i]=(byte) (bytes[off+i] & MASK);
 			return (len);
 		}
 		public void setBytesAt(int pos, MarshalBuffer bytes,int from, int len)
@@ -242,7 +242,7 @@ namespace Bramero.Portal.SMB
 		}
 		public static int align(int p, int a)
 		{
-			return (((p) + ((a)-1))&~((a)-1));
+			return (p + a - 1) & ~(a - 1);
 		}
 	}
 }

@@ -68,8 +68,8 @@ namespace Bramero.Portal.SMB {
 		}
 
 		public FLAG Flags {
-			get { return (FLAG) (byte) (this.fBuffer[FLAGS_1] & 0xfb); }
-			set { fBuffer [FLAGS_1] =  Convert.ToByte ((FLAG)((byte) value & 0xfb)); }
+			get { return (FLAG) this.fBuffer[FLAGS_1] & FLAG.FLAG_MASK; }
+			set { fBuffer [FLAGS_1] = (byte) (value & FLAG.FLAG_MASK); }
 		}
 
 		public bool isResponse () {
@@ -77,8 +77,8 @@ namespace Bramero.Portal.SMB {
 		}
 
 		public FLAG2 Flags2 {
-			get { return (FLAG2) (ushort) (getShortAt (FLAGS2_2) & 0xf8c7); }
-			set { setShortAt (FLAGS2_2, (ushort) ((ushort) value & 0xf8c7)); }
+			get { return (FLAG2) getShortAt (FLAGS2_2) & FLAG2.FLAG2_MASK; }
+			set { setShortAt (FLAGS2_2, (ushort) (value & FLAG2.FLAG2_MASK)); }
 		}
 
 		public ushort TID {
@@ -151,10 +151,7 @@ namespace Bramero.Portal.SMB {
 		/// get the Offset where data for this message starts
 		/// </summary> 
 		public int ContentOffset {
-			get {
-				int X = WordCount;
-				return (OFFSET + 1) + (X * 2) + 2;
-			}
+			get { return (OFFSET + 1) + (WordCount * 2) + 2; }
 		}
 
 		public void setContent (byte[] content, int offset, int len) {
@@ -193,8 +190,8 @@ namespace Bramero.Portal.SMB {
 		}
 
 		public int NTTransInParameters {
-			get { return getIntParameterAt (TID_2); }
-			set { setIntParameterAt (TID_2, value); }
+			get { return getIntParameterAt (24); }
+			set { setIntParameterAt (24, value); }
 		}
 		// smb_t2_sdc: = 0x68 how many data are sent with this packet 
 		public int Trans2InData {
@@ -383,11 +380,11 @@ namespace Bramero.Portal.SMB {
 			STANDARD_RIGHTS_EXECUTE = 0x00020000,
 			STANDARD_RIGHT_ALL = 0x0000FFFF,
 			ACCESS_SYSTEM_SECURITY = 0x01000000,
-			MAXIMUM_ALLOWD = 0x02000000,
+			MAXIMUM_ALLOWED = 0x02000000,
 			GENERIC_ALL = 0x10000000,
 			GENERIC_EXECUTE = 0x20000000,
 			GENERIC_WRITE = 0x40000000,
-			GERNERIC_READ = 0x80000000
+			GENERIC_READ = 0x80000000
 		}
 
 		[Flags]
@@ -474,21 +471,21 @@ namespace Bramero.Portal.SMB {
 			WRITE_SEQUENTIAL = 0x00000004,
 			DENY_INTERMEDIATE_BUFFER = 0x00000008,
 			IO_ALERTS = 0x00000010,
-			NO_IO_ALTERS = 0x00000020,
+			NO_IO_ALERTS = 0x00000020,
 			/// <summary>
 			/// must be a data file
 			/// </summary>
 			FILE = 0x00000040,
 			/// <summary>
-			/// grant a oplock
+			/// create a tree connection
 			/// </summary>
 			TREE_CONNECT = 0x00000080,
-			X256 = 0x00000100,
-			X512 = 0x00000200,
+			COMPLETE_IF_OPLOCKED = 0x00000100,
+			NO_EA_KNOWLEDGE = 0x00000200,
 			USE8_3FILENAME = 0x00000400,
 			RANDOM_ACCESS = 0x00000800,
 			DELETE_ON_CLOSE = 0x00001000,
-			X8192 = 0x00002000,
+			OPEN_BY_FILE_ID = 0x00002000,
 			OPEN_FOR_BACKUP = 0x00004000
 		}
 		
@@ -755,7 +752,7 @@ namespace Bramero.Portal.SMB {
 			/// <summary>
 			/// smb_rcls = 0x02, smb_reh = 0x8c0
 			/// </summary>
-			SERVER_BAD_CLINET = unchecked((int) 0x000208C0),
+			SERVER_BAD_CLIENT = unchecked((int) 0x000208C0),
 			/// <summary>
 			/// smb_rcls = 0x02, smb_reh = 0x8c1
 			/// </summary>
@@ -922,7 +919,7 @@ namespace Bramero.Portal.SMB {
 			/// <summary>
 			/// rsp: client can send SMB signature, req: server can get it
 			/// </summary>
-			SCURITY_SIGNATURE = 0x0004,
+			SECURITY_SIGNATURE = 0x0004,
 			/// <summary>
 			/// long file or directory [non]exist in DOS path - RESPONE only
 			/// </summary>
@@ -956,8 +953,8 @@ namespace Bramero.Portal.SMB {
 		internal enum LOCK_TYPE : byte {
 			SHARED_LOCK = 0x01,
 			OPLOCK_RELEASE = 0x02,
-			CHANGE_LOCKTYP = 0x04,
-			CANCLE_LOCK = 0x08,
+			CHANGE_LOCKTYPE = 0x04,
+			CANCEL_LOCK = 0x08,
 			/// <summary>
 			/// lock range > 0xffffffff
 			/// </summary>
@@ -969,7 +966,7 @@ namespace Bramero.Portal.SMB {
 			Request_Oplock = 0x00000002,
 			Request_OpBatch = 0x00000004,
 			Request_DirOpen = 0x00000008, // = true if a directory is requested
-			Request_XXXXXXX = 0x00000010 //not specified
+			Request_ExtendedResponse = 0x00000010
 		}
 
 
@@ -977,7 +974,7 @@ namespace Bramero.Portal.SMB {
 		[Flags]
 		internal enum OPEN_FLAGS : uint {
 			Request_AdditionalInfo = 0x00000001,
-			Request_ExclusiceOpock = 0x00000002,
+			Request_ExclusiveOplock = 0x00000002,
 			Request_BatchOplock = 0x00000004
 		}
 
