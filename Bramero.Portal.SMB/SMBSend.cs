@@ -100,7 +100,7 @@ namespace Bramero.Portal.SMB
 		public struct ShareList
 		{
 			public string Name;			// Share name
-			public string temp;
+			public string Remark;			// Share descriptive remark
 		}
 		#endregion		
 		
@@ -139,7 +139,7 @@ namespace Bramero.Portal.SMB
 		public SMBSend(string _Host, bool _Unicode)
 		{
 			Host = MakeNetbiosName(_Host.ToUpper());
-			SetNetbiosNameType(ref Host, OFFSET);
+			SetNetbiosNameType(ref Host, 0x20); // file server service
 
 			MyName = MakeNetbiosName(SystemInformation.ComputerName.ToUpper());
 			SetNetbiosNameType(ref MyName, 0);
@@ -260,7 +260,7 @@ namespace Bramero.Portal.SMB
 			// The process id is used as process identifier.
 			int pid = Process.GetCurrentProcess().Id;
 			smb.PID = (UInt16)(pid & 0x0000FFFF);
-			smb.MID = (UInt16)(pid >> NBNameLength);
+			smb.MID = (UInt16)(pid >> 16);
 
 			smb.Size = OFFSET; // No parameters, so message container size should be the header size;
 
@@ -278,7 +278,7 @@ namespace Bramero.Portal.SMB
 			SMBMessage req = CreateSMBPacket(SMBMessage.SMB_COM.NEGOTIATE);
 
 			req.WordCount = 0; // Defined no parameters, so no params exist.
-			req.setByteParameterAt(3, 2); // ByteCount is defined on FileOffset on 3 and 2 byte data
+			req.setByteParameterAt(3, SMBMessage.DT_DIALECT); // buffer format of the dialect string after the ByteCount
 			
 			const string data = "NT LM 0.12";
 			req.setAsciiStringAt(36, data);
@@ -935,17 +935,17 @@ namespace Bramero.Portal.SMB
 				UInt16 TID,
 				string FileName,
 				UInt16 InfoLevel,
-				out object x
+				out object Answer
 			)
 		{
-			x = null;
+			Answer = null;
 			
 			// Calculate length of transaction request of parameter words.
 			byte[] Params;
 			if (Client_Unicode) // 2 byte per character and Null termination 2 bytes
 			{
 				Params = new byte [6 + (FileName.Length * 2) + 2];
-				SMBTypes.SetZTUniodeStringAt(Params, 6, FileName);
+				SMBTypes.SetZTUnicodeStringAt(Params, 6, FileName);
 			}
 			else
 			{
@@ -958,7 +958,7 @@ namespace Bramero.Portal.SMB
 
 			byte[] Data = new byte[0];
 			
-			SMBMessage Req = Trans2CreateReqeust
+			SMBMessage Req = Trans2CreateRequest
 				(
 				SMBMessage.SMB_COM_TRANS2.QUERY_PATH_INFORMATION,
 				Params,
@@ -971,17 +971,17 @@ namespace Bramero.Portal.SMB
 			Req.TID = TID;
 
 			SMBMessage Res = SendandReceive(Req);
-			Int32 Codieren;
+			Int32 Result;
 			if (Res.NTErrorCode != 0)
 			{
 				Trace.WriteLine("Warning->SMB Response has error code: " + Res.NTErrorCode);
-				Codieren = Res.NTErrorCode;
+				Result = Res.NTErrorCode;
 			}
 			else
 			if (!(Res.WordCount == 10))
 			{
 				Trace.WriteLine("Warning->Unexpected length of the answer: " + Res.WordCount);
-				Codieren = 0xFFFF;
+				Result = 0xFFFF;
 			}
 			else
 			{
@@ -991,30 +991,30 @@ namespace Bramero.Portal.SMB
 				switch (InfoLevel)
 				{
 					case 0x0002:
-						x = new SMBTypes.FindBuffer2(Data, Client_Unicode);
-						Codieren = 0;
+						Answer = new SMBTypes.FindBuffer2(Data, Client_Unicode);
+						Result = 0;
 						break;
 
 					case 0x0101: // SMB_QUERY_FILE_BASIC_INFO
-						x = new SMBTypes.QueryFileBasic(Data);
-						Codieren = 0;
+						Answer = new SMBTypes.QueryFileBasic(Data);
+						Result = 0;
 						break;
 
 					case 0x0102: // SMB_QUERY_FILE_STANDARD_INFO
-						x = new SMBTypes.QueryFileStandard(Data);
-						Codieren = 0;
+						Answer = new SMBTypes.QueryFileStandard(Data);
+						Result = 0;
 						break;
 
 					case 0x0103: // SMB_QUERY_FILE_EA_INFO, 4 byte of EaSize in Extended Attributes format
-						x = System.BitConverter.ToInt32(Data, 0);
-						Codieren = 0;
+						Answer = System.BitConverter.ToInt32(Data, 0);
+						Result = 0;
 						break;
 
 					default:
 						throw new SMBException("InfoLevel: " + InfoLevel + " in TransQueryFileSystem wird nicht unterstützt.", SMBMessage.ERROR.SERVER_ERROR);
 				}
 			}
-			return Codieren;
+			return Result;
 		}
 
 		/// <summary>
@@ -1031,7 +1031,7 @@ namespace Bramero.Portal.SMB
 		/// SMB_QUERY_FS_VOLUME_INFO 258
 		/// SMB_QUERY_FS_ATTRIBUTE_INFO 261 
 		/// </param>
-		/// <param name="x">The curresponding answer structure.</param>
+		/// <param name="Answer">The curresponding answer structure.</param>
 		/// <returns>ErrorCode. Returns class ErrorCode static values. If ERROR_SUCCESS (0),
 		/// then no error occured and no Warning messages are at the Trace listener.</returns>
 		public Int32 Trans2QueryFileSystemInfo
@@ -1039,10 +1039,10 @@ namespace Bramero.Portal.SMB
 			UInt16 UID,
 			UInt16 TID,
 			UInt16 InfoLevel,
-			out object x
+			out object Answer
 			)
 		{
-			x = null;
+			Answer = null;
 
 			// Calculate length of transaction request of parameter words.
 			byte[] Params = new byte[2];
@@ -1052,7 +1052,7 @@ namespace Bramero.Portal.SMB
 
 			byte[] Data = new byte[0];
 			
-			SMBMessage Req = Trans2CreateReqeust
+			SMBMessage Req = Trans2CreateRequest
 				(
 				SMBMessage.SMB_COM_TRANS2.QUERY_FS_INFORMATION,
 				Params,
@@ -1066,7 +1066,7 @@ namespace Bramero.Portal.SMB
 
 			SMBMessage Res = SendandReceive(Req);
 
-			Int32 Codieren;
+			Int32 Result;
 			if (Res.NTErrorCode != 0)
 			{
 				Trace.WriteLine("Warning->SMB Response has error code: " + Res.NTErrorCode);
@@ -1076,7 +1076,7 @@ namespace Bramero.Portal.SMB
 			if (!(Res.WordCount == 10))
 			{
 				Trace.WriteLine("Warning->Unexpected length of the answer: " + Res.WordCount);
-				Codieren = 0xFFFF;
+				Result = 0xFFFF;
 			}
 			else
 			{
@@ -1086,30 +1086,30 @@ namespace Bramero.Portal.SMB
 				switch (InfoLevel)
 				{
 					case 1: // SMB_INFO_ALLOCATION
-						x = new SMBTypes.FileSystemAllocation(Data);
-						Codieren = 0;
+						Answer = new SMBTypes.FileSystemAllocation(Data);
+						Result = 0;
 						break;
 
 					case 2: // SMB_INFO_VOLUME
-						x = new SMBTypes.FileSystemInfoVolume(Data, Client_Unicode);
-						Codieren = 0;
+						Answer = new SMBTypes.FileSystemInfoVolume(Data, Client_Unicode);
+						Result = 0;
 						break;
 
 					case 258: // SMB_QUERY_FS_VOLUME_INFO
-						x = new SMBTypes.FileSystemInfoVolumeNT(Data);
-						Codieren = 0;
+						Answer = new SMBTypes.FileSystemInfoVolumeNT(Data);
+						Result = 0;
 						break;
 		
 					case 261: // SMB_QUERY_FS_ATTRIBUTE_INFO
-						x = new SMBTypes.FileSystemAttributeInformation(Data);
-						Codieren = 0;
+						Answer = new SMBTypes.FileSystemAttributeInformation(Data);
+						Result = 0;
 						break;
 
 					default:
 						throw new SMBException("InfoLevel: " + InfoLevel + " in TransQueryFileSystem wird nicht unterstützt.", SMBMessage.ERROR.SERVER_ERROR);
 				}
 			}
-			return Codieren;
+			return Result;
 		}
 		#endregion
 
@@ -1145,7 +1145,7 @@ namespace Bramero.Portal.SMB
 		/// <param name="Data">Possible Data for the subcommand.</param>
 		/// <param name="ReturnSetupWords">Additional return setup words as byte.</param>
 		/// <returns>The created buffer for sending.</returns>
-		private SMBMessage Trans2CreateReqeust
+		private SMBMessage Trans2CreateRequest
 			(
 				SMBMessage.SMB_COM_TRANS2 Command,
 				byte[] Parameters,
@@ -1176,7 +1176,7 @@ namespace Bramero.Portal.SMB
 
 			// Specify data pointer and count
 			smb.setShortParameterAt(23, (UInt16) Data.Length);
-			smb.setShortParameterAt(25, 0x00000044 + (UInt16) Parameters.Length); // Data offset (Offset from SMB start)
+			smb.setShortParameterAt(25, 0x00000044 + Parameters.Length); // Data offset (Offset from SMB start)
 
 			// Specify setup word count and stuff it
 			smb.setByteParameterAt(27, 1); // One setup parameter (no specific describtion found in Samba)
@@ -1185,13 +1185,13 @@ namespace Bramero.Portal.SMB
 			smb.setShortParameterAt(29, (UInt16) Command); 
 
 			// Specify remaining stuff
-			smb.setShortParameterAt(31, (UInt16)(3) + (UInt16)(Parameters.Length) + (UInt16)(Data.Length)); 
+			smb.setShortParameterAt(31, 3 + Parameters.Length + Data.Length); 
 
 			smb.setBytesAt(68, Parameters, 0, Parameters.Length);
 			smb.setBytesAt(68 + 4 + Parameters.Length, Data, 0, Data.Length);    
 
 			// Specify byte count
-			smb.Size = 0x44 + (Int32) (Parameters.Length) + (Int32) (Data.Length); 
+			smb.Size = 0x44 + Parameters.Length + Data.Length; 
 
 			return smb;
 		}
@@ -1363,8 +1363,7 @@ namespace Bramero.Portal.SMB
 				throw new SMBException("Send was not successful.", SMBMessage.ERROR.SERVER_ERROR);
 			}
 
-			NB.RET Ret = NB.RET.NRC_GOODRET;
-			Ret = NB.Send(Req);
+			NB.RET Ret = NB.Send(Req);
 			if (!NB.SUCCESS(Ret))
 			{
 				if (NB.BADSESSION(Ret)) Connected = false;
@@ -1378,8 +1377,8 @@ namespace Bramero.Portal.SMB
 			AutoResetEvent evSend = new AutoResetEvent(false);
 			Handles[0] = evSend;
 			Handles[1] = new ManualResetEvent(false);
-			Int32 Length = 0;
-			Ret = NB.RecvExWait(smb, ref Handles, ref Length);
+			Int32 Event = 0;
+			Ret = NB.RecvExWait(smb, ref Handles, ref Event);
 			if (NB.BADSESSION(Ret))
 			{
 				Trace.WriteLine("Warnung->Verbindung auf LSN " + lsn + " wurde geschlossen, warte auf neue Verbindung ...");
@@ -1392,7 +1391,7 @@ namespace Bramero.Portal.SMB
 				throw new SMBException("Error by receiving the response.", SMBMessage.ERROR.SERVER_ERROR);
 			}
 
-			if (Length == 0)
+			if (Event == 0)
 			{
 				if (smb != null)
 					if (smb.IsSMB())

@@ -8,7 +8,7 @@ namespace Bramero.Portal.SMB
 	/// </summary>
 	public class SMBTypes
 	{
-		public static int SetZTUniodeStringAt(byte[] Buffer, int Pos, string S)
+		public static int SetZTUnicodeStringAt(byte[] Buffer, int Pos, string S)
 		{
 			Encoding.Unicode.GetBytes(S, 0, S.Length, Buffer, Pos);
 			Buffer[Pos + 2 * S.Length] = 0;
