@@ -21,7 +21,7 @@ namespace Bramero.Portal.SMB
 		//! Datenmember
 		static byte NumName = 0;
 		//!Thread Handler
-		static Thread hThreads;
+		static Thread Receiver;
 		internal static ushort BufferSize;
 		internal static ushort Threads;
 		static NetFlag NetFlags;
@@ -79,11 +79,11 @@ namespace Bramero.Portal.SMB
 				catch {}
 			}
 			//Start the Reciver thread, it will start the Work threads
-			hThreads = new  Thread(ReceiverThread);
-			hThreads.Name="ReceiverThread";
+			Receiver = new  Thread(ReceiverThread);
+			Receiver.Name="ReceiverThread";
 			running = true;
 			StopThreadEvent.Reset();
-			hThreads.Start();
+			Receiver.Start();
 		}
 
 		public void Stop(int KillWaitTime)
@@ -104,11 +104,11 @@ namespace Bramero.Portal.SMB
 
 			Thread.Sleep(1000);
 
-			if ((hThreads.ThreadState & System.Threading.ThreadState.Stopped) != System.Threading.ThreadState.Stopped)
+			if ((Receiver.ThreadState & System.Threading.ThreadState.Stopped) != System.Threading.ThreadState.Stopped)
 			{
-				Trace.WriteLine("Info->Thread " + hThreads.Name + " wird per Abort gestopped, hat Status: " + hThreads.ThreadState);
+				Trace.WriteLine("Info->Thread " + Receiver.Name + " wird per Abort gestopped, hat Status: " + Receiver.ThreadState);
 
-				hThreads.Abort();
+				Receiver.Abort();
 				System.Threading.Thread.Sleep(100);
 			}
 
@@ -120,11 +120,11 @@ namespace Bramero.Portal.SMB
 			{
 				Fertig = true;
 
-				Fertig&= (hThreads.ThreadState == System.Threading.ThreadState.Stopped) || (hThreads.ThreadState == System.Threading.ThreadState.Aborted);
+				Fertig&= (Receiver.ThreadState == System.Threading.ThreadState.Stopped) || (Receiver.ThreadState == System.Threading.ThreadState.Aborted);
 
 				if (!Fertig)
 				{
-					Debug.WriteLine("Info->Folgender Thread läuft noch: "+hThreads.Name+" Zustand: "+hThreads.ThreadState.ToString());
+					Debug.WriteLine("Info->Folgender Thread läuft noch: "+Receiver.Name+" Zustand: "+Receiver.ThreadState.ToString());
 
 					return;
 				}
@@ -322,7 +322,7 @@ namespace Bramero.Portal.SMB
 			// note the beginning of the connection
 			lock(this)
 			{
-				connection = Connection.Open((byte)lsn);
+				connection = Connection.Open(lsn);
 			}
 			// prepare for the waithandles for the later WaitAny call
 			WaitHandle[] W = new WaitHandle[2];

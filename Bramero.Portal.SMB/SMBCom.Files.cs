@@ -635,7 +635,7 @@ namespace Bramero.Portal.SMB
 					bool Delete = false;
 					switch (Level)
 					{
-						case 1: // SMB_INFO_STANDARD
+						case SMBMessage.SMB_INFO_STANDARD:
 							D.CreationTime = FromDosTime(InData, 0);
 							D.LastAccessTime = FromDosTime(InData, 4);
 							D.LastWriteTime = FromDosTime(InData, 8);
@@ -702,8 +702,8 @@ namespace Bramero.Portal.SMB
 			long Size = Dir ? 0 : D.Size;
 			switch (Level)
 			{
-				case 1: // SMB_INFO_STANDARD
-				case 2: // SMB_INFO_QUERY_EA_SIZE
+				case SMBMessage.SMB_INFO_STANDARD:
+				case SMBMessage.SMB_INFO_QUERY_EA_SIZE:
 					if (ResumeKeys)
 						W.Write(Index);
 					FileInformation(W, D, D.Name, Level, Uni);
@@ -713,14 +713,14 @@ namespace Bramero.Portal.SMB
 					if (Uni)
 						W.Write((byte)0);
 					return 0;
-				case 0x101: // SMB_FIND_FILE_DIRECTORY_INFO
-				case 0x102: // SMB_FIND_FILE_FULL_DIRECTORY_INFO
-				case 0x103: // SMB_FIND_FILE_NAMES_INFO
-				case 0x104: // SMB_FIND_FILE_BOTH_DIRECTORY_INFO
+				case SMBMessage.SMB_FIND_FILE_DIRECTORY_INFO:
+				case SMBMessage.SMB_FIND_FILE_FULL_DIRECTORY_INFO:
+				case SMBMessage.SMB_FIND_FILE_NAMES_INFO:
+				case SMBMessage.SMB_FIND_FILE_BOTH_DIRECTORY_INFO:
 					long Start = W.BaseStream.Position;
 					W.Write(0);
 					W.Write(Index);
-					if (Level != 0x103)
+					if (Level != SMBMessage.SMB_FIND_FILE_NAMES_INFO)
 					{
 						W.Write(FileTime(D.CreationTime));
 						W.Write(FileTime(D.LastAccessTime));
@@ -731,9 +731,9 @@ namespace Bramero.Portal.SMB
 						W.Write(Attributes(D));
 					}
 					W.Write(Name.Length);
-					if (Level == 0x102 || Level == 0x104)
+					if (Level == SMBMessage.SMB_FIND_FILE_FULL_DIRECTORY_INFO || Level == SMBMessage.SMB_FIND_FILE_BOTH_DIRECTORY_INFO)
 						W.Write(0);
-					if (Level == 0x104)
+					if (Level == SMBMessage.SMB_FIND_FILE_BOTH_DIRECTORY_INFO)
 						W.Write(new byte[26]); // no short name
 					W.Write(Name);
 					while ((W.BaseStream.Position - Start) % 8 != 0)
@@ -750,15 +750,15 @@ namespace Bramero.Portal.SMB
 			string Name = Path.Substring(Path.LastIndexOf('\\') + 1);
 			switch (Level)
 			{
-				case 1: // SMB_INFO_STANDARD
-				case 2: // SMB_INFO_QUERY_EA_SIZE
+				case SMBMessage.SMB_INFO_STANDARD:
+				case SMBMessage.SMB_INFO_QUERY_EA_SIZE:
 					DosTime(W, D.CreationTime);
 					DosTime(W, D.LastAccessTime);
 					DosTime(W, D.LastWriteTime);
 					W.Write((uint)Math.Min(Size, uint.MaxValue));
 					W.Write((uint)Math.Min(Size, uint.MaxValue));
 					W.Write((ushort)Attributes(D));
-					if (Level == 2)
+					if (Level == SMBMessage.SMB_INFO_QUERY_EA_SIZE)
 						W.Write(0);
 					return 0;
 				case 0x101: // SMB_QUERY_FILE_BASIC_INFO
