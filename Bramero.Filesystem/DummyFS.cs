@@ -75,16 +75,16 @@ namespace Bramero.Filesystem
             {
                 string p = AllDirs[i];
                 Result = GetAttributes(UserContext, p.Substring(FPath.Length), out Item, Interfaces.SearchFlag.Directory);
-                if (Result != 0)
+                if (Result != NoError)
                     System.Diagnostics.Trace.WriteLine("Warning->Fehler: " + Result + " beim Lesen der Verzeichniseintrages: " + p);
                 f.Items.Add(Item);
             }
-            AllDirs = System.IO.Directory.GetFiles(f.Name);
-            for (int i = 0; i < AllDirs.Length; i++)
+            string[] AllFiles = System.IO.Directory.GetFiles(f.Name);
+            for (int i = 0; i < AllFiles.Length; i++)
             {
-                string p = AllDirs[i];
+                string p = AllFiles[i];
                 Result = GetAttributes(UserContext, p.Substring(FPath.Length), out Item, Interfaces.SearchFlag.File);
-                if (Result != 0)
+                if (Result != NoError)
                     System.Diagnostics.Trace.WriteLine("Warning->Fehler: " + Result + " beim Lesen des Dateieintrages: " + p);
                 f.Items.Add(Item);
             }
@@ -116,7 +116,7 @@ namespace Bramero.Filesystem
                 System.Diagnostics.Trace.WriteLine("Warning->Fehler bei Löschen des Verzeichnisses '" + Path + "', es eine Exeption aufgetreten: " + e.Message);
                 return 145; //Ordner nicht Leer, Fehlercode 145 (0x91)
             }
-            return 0; //alles klar
+            return NoError; //alles klar
         } 
         #endregion
 
@@ -149,7 +149,7 @@ namespace Bramero.Filesystem
             System.IO.DriveInfo d = new System.IO.DriveInfo(System.IO.Path.DirectorySeparatorChar == '\\' ? FPath.Substring(0, 2) : System.IO.Path.GetFullPath(Local(FPath)));
             data.FreeBytes = d.TotalFreeSpace;
             data.TotalBytes = d.TotalSize;
-            return 0;
+            return NoError;
         } 
         #endregion
 
@@ -178,7 +178,7 @@ namespace Bramero.Filesystem
             {
                 System.Diagnostics.Trace.WriteLine("Warning->Beim Setzen der LastWriteTime für '" + f.Name + "' ist in Close eine Exeption aufgetreten: " + e.Message);
             }
-            return 0;
+            return NoError;
         } 
         #endregion
 
@@ -197,7 +197,7 @@ namespace Bramero.Filesystem
             Service = "A:";
             NativeFileSystem = "FAT";
             Comment = "Dummy Implementierung für das Verzeichnis " + FPath;
-            return 0;
+            return NoError;
         }
 
         #region public int Create(object UserContext, string Name, Interfaces.SearchFlag Flags, System.IO.FileMode Mode, System.IO.FileAccess Access, System.IO.FileShare Share, out FileContext FileObject)
@@ -215,11 +215,11 @@ namespace Bramero.Filesystem
                         if (System.IO.File.Exists(Pfad))
                             return 80;
                         FileObject = new MyFileContext(Pfad, false, System.IO.File.Open(Pfad, Mode, Access, Share));
-                        return 0;
+                        return NoError;
                     case System.IO.FileMode.Create:
                     case System.IO.FileMode.OpenOrCreate:
                         FileObject = new MyFileContext(Pfad, false, System.IO.File.Open(Pfad, Mode, Access, Share));
-                        return 0;
+                        return NoError;
                     case System.IO.FileMode.Open:
                     case System.IO.FileMode.Truncate:
                         switch (Flags)
@@ -228,12 +228,12 @@ namespace Bramero.Filesystem
                                 if (System.IO.File.Exists(Pfad))
                                 {
                                     FileObject = new MyFileContext(Pfad, false, System.IO.File.Open(Pfad, Mode, Access, Share));
-                                    return 0;
+                                    return NoError;
                                 }
                                 else if (System.IO.Directory.Exists(Pfad))
                                 {
                                     FileObject = new MyFileContext(Pfad, true, null);
-                                    return 0;
+                                    return NoError;
                                 }
                                 else
                                     return 2;
@@ -241,14 +241,14 @@ namespace Bramero.Filesystem
                                 if (System.IO.File.Exists(Pfad))
                                 {
                                     FileObject = new MyFileContext(Pfad, false, System.IO.File.Open(Pfad, Mode, Access, Share));
-                                    return 0;
+                                    return NoError;
                                 }
                                 return 2;
                             case Interfaces.SearchFlag.Directory:
                                 if (System.IO.Directory.Exists(Pfad))
                                 {
                                     FileObject = new MyFileContext(Pfad, true, null);
-                                    return 0;
+                                    return NoError;
                                 }
                                 return 3;
                             default:
@@ -269,7 +269,7 @@ namespace Bramero.Filesystem
         #region public int Rename(object UserContext, string OldName, string NewName)
         public int Rename(object UserContext, string OldName, string NewName)
         {
-            int Result = 0;
+            int Result = NoError;
             if (!IsInsideShare(Local(FPath + OldName)) || !IsInsideShare(Local(FPath + NewName)))
                 return 2;
             if (System.IO.Directory.Exists(Local(FPath + OldName)))
@@ -336,7 +336,7 @@ namespace Bramero.Filesystem
         {
             MyFileContext f = (MyFileContext)FileObject;
             if ((f.IsDirectory) || (f.FS == null))
-                return 0;
+                return NoError;
             #region try...catch
             try
             {
@@ -348,14 +348,14 @@ namespace Bramero.Filesystem
                 return 29;
             }
             #endregion
-            return 0;
+            return NoError;
         } 
         #endregion
 
         #region public int ShutDown()
         public int ShutDown()
         {
-            return 0;
+            return NoError;
         }
         #endregion
 
@@ -365,7 +365,7 @@ namespace Bramero.Filesystem
             int Result = NoError;
             MyFileContext f = (MyFileContext)FileObject;
             long actualPosition;
-            System.IO.BinaryWriter br;
+            System.IO.BinaryWriter bw;
             if ((!f.IsDirectory) && (f.FS != null))
             {
                 if ((f.FS.CanWrite == false) && (f.FS.CanSeek == false))
@@ -390,8 +390,8 @@ namespace Bramero.Filesystem
                         Count = 0;
                         return 0x84;
                     }
-                    br = new System.IO.BinaryWriter(f.FS);
-                    br.Write(Buffer, Start, Count);
+                    bw = new System.IO.BinaryWriter(f.FS);
+                    bw.Write(Buffer, Start, Count);
                 }
                 catch (Exception e)
                 {
@@ -482,7 +482,7 @@ namespace Bramero.Filesystem
                 System.Diagnostics.Debug.WriteLine("Warnung->Aus einem Verzeichnis kann nicht gelesen werden");
                 return 6;
             }
-            return 0;
+            return NoError;
         } 
         #endregion
 
@@ -541,7 +541,7 @@ namespace Bramero.Filesystem
         #region public int SetAttributes(object UserContext, FileContext FileObject, Interfaces.DirData data, bool DeleteFlag)
         public int SetAttributes(object UserContext, FileContext FileObject, Interfaces.DirData data, bool DeleteFlag)
         {
-            int Result = 0;
+            int Result = NoError;
             System.IO.FileInfo fi;
             System.IO.DirectoryInfo di;
             MyFileContext f = (MyFileContext)FileObject;
@@ -610,7 +610,7 @@ namespace Bramero.Filesystem
                 data.LastAccessTime = data.CreationTime;
                 data.LastWriteTime = data.CreationTime;
                 data.Size = 0;
-                return 0;
+                return NoError;
             }
             fi = new System.IO.FileInfo(f.Name);
             data.Attrib = fi.Attributes;
@@ -619,7 +619,6 @@ namespace Bramero.Filesystem
             data.LastWriteTime = fi.LastWriteTime;
             data.Size = fi.Length;
             data.Name = fi.Name;
-            fi = null;
             return NoError;
         } 
         #endregion
@@ -642,8 +641,7 @@ namespace Bramero.Filesystem
                     data.LastWriteTime = fi.LastWriteTime;
                     data.Size = fi.Length;
                     data.Name = fi.Name;
-                    fi = null;
-                    return 0;
+                    return NoError;
                 }
                 else if (System.IO.Directory.Exists(Path))
                 {
@@ -654,8 +652,7 @@ namespace Bramero.Filesystem
                     data.LastWriteTime = di.LastWriteTime;
                     data.Size = 0;
                     data.Name = di.Name;
-                    di = null;
-                    return 0;
+                    return NoError;
                 }
                 else
                     return 2;
@@ -671,8 +668,7 @@ namespace Bramero.Filesystem
                 data.LastWriteTime = fi.LastWriteTime;
                 data.Size = fi.Length;
                 data.Name = fi.Name;
-                fi = null;
-                return 0;
+                return NoError;
             }
             else if (SF == Interfaces.SearchFlag.Directory)
             {
@@ -685,8 +681,7 @@ namespace Bramero.Filesystem
                 data.LastWriteTime = di.LastWriteTime;
                 data.Size = 0;
                 data.Name = di.Name;
-                di = null;
-                return 0;
+                return NoError;
             }
             return 2;
         } 
