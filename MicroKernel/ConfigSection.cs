@@ -24,8 +24,7 @@ namespace MicroKernel
 	  ] 
 	   public ReferenceCollection References
 		  {  get 
-		  	{ ReferenceCollection section = (ReferenceCollection)base["references"];
-		  	  return section;
+		  	{ return (ReferenceCollection)base["references"];
 	        } 
 		  }
 	}
@@ -59,20 +58,20 @@ namespace MicroKernel
 		public new ReferenceElement this[string Name]
 		{	get { return (ReferenceElement) BaseGet(Name); } }
 
-		public int IndexOf(ReferenceElement url)
-		{ return BaseIndexOf(url);
+		public int IndexOf(ReferenceElement reference)
+		{ return BaseIndexOf(reference);
 		}
 
-		public void Add(ReferenceElement url)
-		{ BaseAdd(url);
+		public void Add(ReferenceElement reference)
+		{ BaseAdd(reference);
 		}
 
 		protected override void BaseAdd(ConfigurationElement element)
 		{ BaseAdd(element, false);
 		}
 		
-		public void Remove(ReferenceElement url)
-		{ if ( BaseIndexOf( url ) >= 0 ) BaseRemove( url.Description ); 
+		public void Remove(ReferenceElement reference)
+		{ if ( BaseIndexOf( reference ) >= 0 ) BaseRemove( reference.Description ); 
 		}
 		
 		public void RemoveAt(int index)

@@ -42,8 +42,7 @@ namespace MicroKernel
 	  }
 
 	  public TypeReference GetTypeRefById( string id )
-	  { TypeReference t = (TypeReference)_idDir[ id ];
-        return t; 
+	  { return (TypeReference)_idDir[ id ];
       }
 	  
 		// Summe aus Hashtabellen:
