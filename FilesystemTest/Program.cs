@@ -23,7 +23,7 @@ namespace FilesystemTest {
             string RootDir = "TestDirectory";
 
             DeviceIOTest(Drive + @"\test.txt");
-            ParalellAccess(Drive + @"\" + RootDir + @"\SharedFile.txt");
+            ParallelAccess(Drive + @"\" + RootDir + @"\SharedFile.txt");
             ChangeNotifyTest(Drive + @"\" + RootDir);
             
             CheckFilesystem(Drive);
@@ -148,7 +148,7 @@ namespace FilesystemTest {
             return Result;
         }
 
-        private static bool ParalellAccess(string FileName) {
+        private static bool ParallelAccess(string FileName) {
             FileStream fs1 = null, fs2 = null;
             while (true) {
                 try {
@@ -443,7 +443,7 @@ namespace FilesystemTest {
                 Directory.Delete(DirName + @"\TestDirectory2");
                 Debug.Fail("Deleting a non-existing directory was successful.");
             }
-            catch (DirectoryNotFoundException NfEx) {
+            catch (DirectoryNotFoundException) {
             }
             catch {
                 Debug.Fail("Failed with wrong exception.");
@@ -469,7 +469,7 @@ namespace FilesystemTest {
                 Directory.Move(DirName + @"\TestDirectory2\Moved1", DirName + @"\Moved1");
                 Debug.Fail("Moving a non-existing directory was successful.");
             }
-            catch (DirectoryNotFoundException Ex) {
+            catch (DirectoryNotFoundException) {
             }
             catch {
                 Debug.Fail("Moving a non-existing directory failed with wrong exception.");
@@ -648,7 +648,7 @@ namespace FilesystemTest {
                 Debug.Fail("It must not be possible to truncate a non-existing file.");
                 fs1.Close();
             }
-            catch (FileNotFoundException FNf) {
+            catch (FileNotFoundException) {
             }
             catch {
                 Debug.Fail("Truncation a non-existing file fails with wrong exception.");
@@ -659,7 +659,7 @@ namespace FilesystemTest {
                 Debug.Fail("It must not be possible to open a non-existing file.");
                 fs1.Close();
             }
-            catch (FileNotFoundException AS) {
+            catch (FileNotFoundException) {
             }
             catch {
                 Debug.Fail("Opening a non-existing file fails with wrong exception.");
