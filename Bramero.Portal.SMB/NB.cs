@@ -155,16 +155,16 @@ namespace Bramero.Portal.SMB
 			try
 			{
 				S.ReceiveTimeout = 10000;
-				byte[] H = ReadExact(S, 4);
-				byte[] P = H == null ? null : ReadExact(S, Length(H));
-				if (P == null || H[0] != SESSION_REQUEST)
+				byte[] Header = ReadExact(S, 4);
+				byte[] Request = Header == null ? null : ReadExact(S, Length(Header));
+				if (Request == null || Header[0] != SESSION_REQUEST)
 				{
 					S.Close();
 					return 0;
 				}
 				int Pos = 0;
-				string Called = DecodeName(P, ref Pos);
-				string Calling = DecodeName(P, ref Pos);
+				string Called = DecodeName(Request, ref Pos);
+				string Calling = DecodeName(Request, ref Pos);
 				bool Known;
 				lock (Names)
 					Known = Names.Contains(Called.ToUpper()) || Called.Substring(0, 15).Trim() == "*SMBSERVER";
@@ -205,15 +205,15 @@ namespace Bramero.Portal.SMB
 				Called.SetType(0x20);
 				S = new Socket(AddressFamily.InterNetwork, SocketType.Stream, ProtocolType.Tcp);
 				S.Connect(Address, int.Parse(Setting("NetBIOS.CallPort", Setting("NetBIOS.Port", "139"))));
-				byte[] A = EncodeName(Called.Name), B = EncodeName(new NCBNAME(Name).Name);
-				byte[] Req = new byte[4 + A.Length + B.Length];
+				byte[] CalledName = EncodeName(Called.Name), CallingName = EncodeName(new NCBNAME(Name).Name);
+				byte[] Req = new byte[4 + CalledName.Length + CallingName.Length];
 				Req[0] = SESSION_REQUEST;
-				Req[3] = (byte)(A.Length + B.Length);
-				A.CopyTo(Req, 4);
-				B.CopyTo(Req, 4 + A.Length);
+				Req[3] = (byte)(CalledName.Length + CallingName.Length);
+				CalledName.CopyTo(Req, 4);
+				CallingName.CopyTo(Req, 4 + CalledName.Length);
 				S.Send(Req);
-				byte[] H = ReadExact(S, 4);
-				if (H == null || H[0] != POSITIVE_RESPONSE)
+				byte[] Header = ReadExact(S, 4);
+				if (Header == null || Header[0] != POSITIVE_RESPONSE)
 				{
 					S.Close();
 					return Ncb.ncb_retcode = RET.NRC_NOCALL;
@@ -325,11 +325,11 @@ namespace Bramero.Portal.SMB
 							return RET.NRC_GOODRET;
 						}
 					}
-					byte[] H = ReadExact(S, 4);
-					byte[] Data = H == null ? null : ReadExact(S, Length(H));
+					byte[] Header = ReadExact(S, 4);
+					byte[] Data = Header == null ? null : ReadExact(S, Length(Header));
 					if (Data == null)
 						return RET.NRC_SCLOSED;
-					if (H[0] == SESSION_MESSAGE)
+					if (Header[0] == SESSION_MESSAGE)
 					{
 						Message.Size = Math.Min(Data.Length, Message.Capacity);
 						Array.Copy(Data, Message.getBytes(), Message.Size);

@@ -240,12 +240,12 @@ namespace Bramero.Portal.SMB
 			try
 			{
 				// prepare for the waithandles for the later WaitAny call
-				WaitHandle[] W = new WaitHandle[2];
-				AutoResetEvent A = new AutoResetEvent(false);
+				WaitHandle[] Handles = new WaitHandle[2];
+				AutoResetEvent CallEvent = new AutoResetEvent(false);
 				// one signal is pending for a valid call
-				W[0] = A;
+				Handles[0] = CallEvent;
 				// or a stop signal has to stop immidiatly
-				W[1] = StopThreadEvent;
+				Handles[1] = StopThreadEvent;
 
 				NB.RET Ret;
 				int Event;
@@ -256,9 +256,9 @@ namespace Bramero.Portal.SMB
 				while(running)
 				{
 					if ((NetFlags & NetFlag.Announce)==NetFlag.Announce)
-						Ret = NB.ListenEx("*",ServerName,0,A.SafeWaitHandle.DangerousGetHandle(), ref NCB);
+						Ret = NB.ListenEx("*",ServerName,0,CallEvent.SafeWaitHandle.DangerousGetHandle(), ref NCB);
 					else
-						Ret = NB.ListenEx(HostName,ServerName,0,A.SafeWaitHandle.DangerousGetHandle(), ref NCB);
+						Ret = NB.ListenEx(HostName,ServerName,0,CallEvent.SafeWaitHandle.DangerousGetHandle(), ref NCB);
 
 					if (!NB.SUCCESS(Ret))
 					{
@@ -268,7 +268,7 @@ namespace Bramero.Portal.SMB
 					else
 					{
 						Thread.Sleep(0);
-						Event = WaitHandle.WaitAny(W);
+						Event = WaitHandle.WaitAny(Handles);
 						//Is a stop signal?
 						if (Event != 0)
 						{
@@ -325,12 +325,12 @@ namespace Bramero.Portal.SMB
 				connection = Connection.Open(lsn);
 			}
 			// prepare for the waithandles for the later WaitAny call
-			WaitHandle[] W = new WaitHandle[2];
-			AutoResetEvent A= new AutoResetEvent(false);
+			WaitHandle[] Handles = new WaitHandle[2];
+			AutoResetEvent ReceiveEvent= new AutoResetEvent(false);
 			// one signal is pending for a valid call
-			W[0] = A;
+			Handles[0] = ReceiveEvent;
 			// or a stop signal has to stop immidiatly
-			W[1] = StopThreadEvent;
+			Handles[1] = StopThreadEvent;
 			//!
 			int Event = 0;
 
@@ -345,7 +345,7 @@ namespace Bramero.Portal.SMB
 					SMBMessage buffer=new SMBMessage(BufferSize,lsn,connection);
 					// Wait for network for a long long time
 
-					Ret = NB.RecvExWait(buffer,ref W,ref Event);
+					Ret = NB.RecvExWait(buffer,ref Handles,ref Event);
 
 					// Is a stop signal?
 					if(Event!=0)
