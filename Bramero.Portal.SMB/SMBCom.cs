@@ -246,8 +246,8 @@ namespace Bramero.Portal.SMB
 					byte Next = In.getByteParameterAt(1);
 					Out.setByteParameterAt(1, Next);
 					Out.setByteParameterAt(2, 0);
-					Out.setShortParameterAt(3, Next == 0xFF ? 0 : Out.MessageSize);
-					if (Next == 0xFF)
+					Out.setShortParameterAt(3, Next == (byte)SMBMessage.SMB_COM.END_OF_ANDX ? 0 : Out.MessageSize);
+					if (Next == (byte)SMBMessage.SMB_COM.END_OF_ANDX)
 						break;
 					Out.OFFSET = Out.MessageSize;
 					In.OFFSET = In.getShortParameterAt(3);

@@ -228,7 +228,7 @@ namespace Bramero.Portal.SMB
 		{
 			SMBMessage smb = CreateSMBPacket(command);
 
-			smb.setByteParameterAt(1, 0xff); // No AndX command
+			smb.setByteParameterAt(1, (byte) SMBMessage.SMB_COM.END_OF_ANDX); // No AndX command
 
 			smb.setByteParameterAt(2, 0); // No Reserved
 			smb.setShortParameterAt(3, 0); // No Offset for next command
