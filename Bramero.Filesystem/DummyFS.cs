@@ -368,7 +368,7 @@ namespace Bramero.Filesystem
             System.IO.BinaryWriter bw;
             if ((!f.IsDirectory) && (f.FS != null))
             {
-                if ((f.FS.CanWrite == false) && (f.FS.CanSeek == false))
+                if ((f.FS.CanWrite == false) || (f.FS.CanSeek == false))
                 {
                     System.Diagnostics.Debug.WriteLine("Warnung->Das der Datei kann nicht geschrieben werden.");
                     Count = 0;
@@ -495,7 +495,7 @@ namespace Bramero.Filesystem
             System.IO.BinaryReader br;
             if ((!f.IsDirectory) && (f.FS != null))
             {
-                if ((f.FS.CanRead == false) && (f.FS.CanSeek == false))
+                if ((f.FS.CanRead == false) || (f.FS.CanSeek == false))
                 {
                     System.Diagnostics.Debug.WriteLine("Warnung->Das der Datei kann nicht gelesen werden.");
                     Count = 0;
@@ -579,7 +579,7 @@ namespace Bramero.Filesystem
                         fi.LastWriteTime = data.LastWriteTime;
                     if (data.Size != -1)
                     {
-                        if ((f.FS != null) && (f.FS.CanWrite == false) && (f.FS.CanSeek == false))
+                        if ((f.FS != null) && ((f.FS.CanWrite == false) || (f.FS.CanSeek == false)))
                         {
                             System.Diagnostics.Debug.WriteLine("Warnung->Das der Datei kann nicht geschrieben werden.");
                             return InvalidParameter;
@@ -605,11 +605,13 @@ namespace Bramero.Filesystem
             data = new Interfaces.DirData();
             if (f.IsDirectory)
             {
-                data.Attrib = System.IO.FileAttributes.Directory;
-                data.CreationTime = System.DateTime.Today;
-                data.LastAccessTime = data.CreationTime;
-                data.LastWriteTime = data.CreationTime;
+                System.IO.DirectoryInfo di = new System.IO.DirectoryInfo(f.Name);
+                data.Attrib = di.Attributes;
+                data.CreationTime = di.CreationTime;
+                data.LastAccessTime = di.LastAccessTime;
+                data.LastWriteTime = di.LastWriteTime;
                 data.Size = 0;
+                data.Name = di.Name;
                 return NoError;
             }
             fi = new System.IO.FileInfo(f.Name);

@@ -72,6 +72,12 @@ namespace Tests
             DirData data;
             Assert.Equal(0, fs.GetAttributes(null, "\\sub\\x", out data, SearchFlag.File));
             Assert.Equal("x", data.Name);
+            DateTime when = new DateTime(2001, 2, 3, 4, 5, 6);
+            Directory.SetLastWriteTime(Local("sub"), when);
+            FileContext d = Open("\\sub", FileMode.Open);
+            Assert.Equal(0, fs.GetAttributes(null, d, out data));
+            Assert.Equal(when, data.LastWriteTime);
+            Assert.Equal("sub", data.Name);
             File.Delete(Path.Combine(Local("sub"), "x"));
             Assert.Equal(0, fs.DeleteDirectory(null, "\\sub"));
             Assert.False(Directory.Exists(Local("sub")));
@@ -131,6 +137,16 @@ namespace Tests
             Assert.Equal(3, fs.GetAttributes(null, "\\missing", out data, SearchFlag.Directory));
             Assert.Equal(unchecked((int)0xC0000035), fs.Rename(null, "\\a.txt", "\\b.txt"));
             Assert.Equal(5, fs.DeleteDirectory(null, ""));
+
+            byte[] buffer = new byte[1];
+            int count = 1;
+            Assert.Equal(0, fs.Create(null, "\\a.txt", SearchFlag.File, FileMode.Open, FileAccess.Read, FileShare.ReadWrite, out f));
+            Assert.Equal(87, fs.Write(null, f, 0, ref count, ref buffer, 0));
+            Assert.Equal(87, fs.SetAttributes(null, f, new DirData { Size = 0 }, false));
+            fs.Close(null, f);
+            Assert.Equal(0, fs.Create(null, "\\b.txt", SearchFlag.File, FileMode.Open, FileAccess.Write, FileShare.ReadWrite, out f));
+            Assert.Equal(87, fs.Read(null, f, 0, ref count, ref buffer, 0));
+            fs.Close(null, f);
         }
     }
 }
