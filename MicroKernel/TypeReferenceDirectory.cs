@@ -56,7 +56,7 @@ namespace MicroKernel
 
 		public TypeReference[] references( string typename )
 		{ ArrayList list = new ArrayList();
-		  foreach ( TypeReference t in (ArrayList)_typeDir[typename] )
+		  foreach ( TypeReference t in (ArrayList)_typeDir[typename] ?? new ArrayList() )
 		    list.Add(t);
 		  return (TypeReference[])list.ToArray( typeof(TypeReference) );
 		}

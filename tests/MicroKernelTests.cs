@@ -41,6 +41,7 @@ namespace Tests
             Assert.Throws<ApplicationException>(() => ObjectFactory.CreateInstance("Tests.Unknown"));
             Assert.Throws<ApplicationException>(() => ObjectFactory.CreateInstance("Tests.IProbe", 2));
             Assert.Throws<ApplicationException>(() => ObjectFactory.CreateInstanceFromId("nosuch"));
+            Assert.Empty(ObjectFactory.typeReferenceList("Tests.Unknown"));
         }
 
         // S3Drive.exe.config beside the program, whatever the working folder
