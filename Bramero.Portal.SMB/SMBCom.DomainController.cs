@@ -15,9 +15,10 @@ namespace Bramero.Portal.SMB
 			if (S.DomainController != null)
 				S.DomainController.NBHangup();
 			S.DomainController = null;
+			SMBSend DC = null;
 			try
 			{
-				SMBSend DC = new SMBSend(SMB.DomainController, UNICODE);
+				DC = new SMBSend(SMB.DomainController, UNICODE);
 				DC.NBCall(SMB.ServerName.Trim(), false);
 				if (DC.Negotiate() != 0 || DC.Server_Challenge == null)
 				{
@@ -30,6 +31,8 @@ namespace Bramero.Portal.SMB
 			catch (Exception e)
 			{
 				Trace.WriteLine("Warnung->Domain Controller " + SMB.DomainController + " nicht erreichbar: " + e.Message);
+				if (DC != null)
+					DC.NBHangup();
 				return null;
 			}
 		}
