@@ -126,7 +126,7 @@ namespace Bramero.Portal.SMB
 				{
 					Debug.WriteLine("Info->Folgender Thread läuft noch: "+Receiver.Name+" Zustand: "+Receiver.ThreadState.ToString());
 
-					return;
+					System.Threading.Thread.Sleep(100);
 				}
 			}
 		}
@@ -193,6 +193,7 @@ namespace Bramero.Portal.SMB
 				"Details about WinFUSE",
 				PerformanceCounterCategoryType.SingleInstance,
 				CounterCollection);
+			CreateCounters();
 			return false;
 		}
 
@@ -454,6 +455,8 @@ namespace Bramero.Portal.SMB
 				}
 				else
 				{
+					if (BacklogCounter != null)
+						BacklogCounter.Decrement();
 					Trace.WriteLine("Warnung->SMB Verteilung gescheitert.");
 					if (SMB.Connection.Valid(Packet.SMBout.lsn,Packet.SMBout.connection))
 					{
