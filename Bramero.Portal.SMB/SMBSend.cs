@@ -1379,6 +1379,8 @@ namespace Bramero.Portal.SMB
 			Handles[1] = new ManualResetEvent(false);
 			Int32 Event = 0;
 			Ret = NB.RecvExWait(smb, ref Handles, ref Event);
+			evSend.Close();
+			Handles[1].Close();
 			if (NB.BADSESSION(Ret))
 			{
 				Trace.WriteLine("Warnung->Verbindung auf LSN " + lsn + " wurde geschlossen, warte auf neue Verbindung ...");
