@@ -71,9 +71,8 @@ namespace FilesystemTest {
         // http://msdn.microsoft.com/library/default.asp?url=/library/en-us/fileio/fs/defining_an_sis_copy_file_fsctl.asp
         private static bool DeviceIOTest(string FileName) {
             if (!File.Exists(FileName))
-                File.Create(FileName);
+                File.Create(FileName).Close();
 
-            FileName = @"s:\bild4.jpg";
             SafeFileHandle FileHandle = DeviceIO.CreateFile(
                 FileName, // pointer to name of the file
                 FileAccess.Read,
@@ -280,7 +279,7 @@ namespace FilesystemTest {
                 Debug.Fail("We got a expection by reading AccessControl");
             }
             if (dirsec == null)
-                dirsec = new DirectorySecurity("c:\\", AccessControlSections.Owner);
+                dirsec = new DirectorySecurity(di.FullName, AccessControlSections.Owner);
 
             DirectoryInfo[] Directories = di.GetDirectories();
             FileInfo[] Files = di.GetFiles();
