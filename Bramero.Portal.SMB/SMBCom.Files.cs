@@ -602,7 +602,7 @@ namespace Bramero.Portal.SMB
 						if ((F = GetFile(S, In, P - In.OFFSET)) == null)
 							return 6;
 						Path = F.Path;
-						Result = F.File.IsDirectory ? FS.GetAttributes(U, Path, out D, SearchFlag.Directory) : F.FS.GetAttributes(U, F.File, out D);
+						Result = F.FS.GetAttributes(U, F.File, out D);
 						Level = In.getShortAt(P + 2);
 					}
 					if (Result != 0)
